@@ -14,6 +14,7 @@ class Handler(BaseHTTPRequestHandler):
     def reply(self, code, body=b'{}'):
         self.send_response(code)
         self.send_header('Content-Length', str(len(body)))
+        self.send_header('Connection', 'close')
         self.end_headers()
         self.wfile.write(body)
 
