@@ -139,7 +139,9 @@ namespace TalnoRo
                 return;
             }
             renameProcess.WaitForExit();
-            if (renameProcess.ExitCode != 0)
+            int exitCode = renameProcess.ExitCode;
+            renameProcess.Dispose();
+            if (exitCode != 0)
             {
                 await api.CompleteAsync(config.AgentToken, machine, id, false, "O Windows recusou a alteração do nome.");
                 return;
