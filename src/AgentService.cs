@@ -160,12 +160,11 @@ namespace TalnoRo
         {
             string friendlyAction = restart ? "Reinício" : "Desligamento";
             await api.CompleteAsync(config.AgentToken, machine, id, true, friendlyAction + " forçado aceito pelo serviço. Execução imediata.");
-            string signalAction = restart ? "/r" : "/s";
-            string arguments = signalAction + " /f /t 0";
+            string shutdownSwitch = restart ? "/r" : "/s";
             Process.Start(new ProcessStartInfo
             {
                 FileName = "shutdown.exe",
-                Arguments = arguments,
+                Arguments = shutdownSwitch + " /f /t 0",
                 UseShellExecute = false,
                 CreateNoWindow = true
             });
